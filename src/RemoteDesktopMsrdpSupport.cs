@@ -34,3 +34,10 @@ public interface IMsrdpToolbarMouseTracker : IDisposable
 	/// </summary>
 	void UpdateInteractiveBounds(IReadOnlyList<Rectangle> boundsOnScreen);
 }
+
+/// <summary>
+/// Raised by IMsrdpToolbarMouseTracker when the mouse state near the toolbar changes.
+/// </summary>
+public sealed class MsrdpToolbarMouseStateChangedEventArgs : EventArgs
+{
+}
