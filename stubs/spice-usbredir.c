@@ -162,10 +162,10 @@ int spice_usbredir_connect_uri(SpiceUsbredir *u, const char *uri, GError **error
     return ok;
 }
 
-/* Takes the [virt-viewer] section of a loaded virt-viewer file: type=spice, host and port. */
-static int connect_key_file(SpiceUsbredir *u, GKeyFile *file, GError **error)
+/* Takes the [virt-viewer] section of a virt-viewer file, if it loaded: type=spice, host, port. */
+static int connect_key_file(SpiceUsbredir *u, GKeyFile *file, gboolean loaded, GError **error)
 {
-    char *type = g_key_file_get_string(file, "virt-viewer", "type", error);
+    char *type = loaded ? g_key_file_get_string(file, "virt-viewer", "type", error) : NULL;
     char *host = type != NULL ? g_key_file_get_string(file, "virt-viewer", "host", error) : NULL;
     int port = host != NULL ? g_key_file_get_integer(file, "virt-viewer", "port", error) : 0;
     int ok = 0;
@@ -186,21 +186,13 @@ static int connect_key_file(SpiceUsbredir *u, GKeyFile *file, GError **error)
 int spice_usbredir_connect_file(SpiceUsbredir *u, const char *path, GError **error)
 {
     GKeyFile *file = g_key_file_new();
-    if (!g_key_file_load_from_file(file, path, G_KEY_FILE_NONE, error)) {
-        g_key_file_free(file);
-        return 0;
-    }
-    return connect_key_file(u, file, error);
+    return connect_key_file(u, file, g_key_file_load_from_file(file, path, G_KEY_FILE_NONE, error), error);
 }
 
 int spice_usbredir_connect_vv_content(SpiceUsbredir *u, const char *content, GError **error)
 {
     GKeyFile *file = g_key_file_new();
-    if (!g_key_file_load_from_data(file, content, (gsize)-1, G_KEY_FILE_NONE, error)) {
-        g_key_file_free(file);
-        return 0;
-    }
-    return connect_key_file(u, file, error);
+    return connect_key_file(u, file, g_key_file_load_from_data(file, content, (gsize)-1, G_KEY_FILE_NONE, error), error);
 }
 
 int spice_usbredir_is_connected(SpiceUsbredir *u) { return u->session_up; }
@@ -209,12 +201,9 @@ int spice_usbredir_iterate(SpiceUsbredir *u, int may_block)
 {
     (void)may_block;
     reload_devices(u);
-    if (u->url != NULL && !u->session_up) {
-        u->session_up = TRUE;
-        u->changed = FALSE;
-        return 1;
-    }
-    int dispatched = u->changed;
+    /* The first iterate after a connect completes the handshake. */
+    int dispatched = u->changed || (u->url != NULL && !u->session_up);
+    u->session_up = u->url != NULL;
     u->changed = FALSE;
     return dispatched;
 }
