@@ -200,7 +200,7 @@ namespace Garrovio
                 : errorMessage;
 
             _deviceListPanel.SuspendLayout();
-            _deviceListPanel.Controls.Clear();
+            ClearRows();
 
             // Tests the unfiltered list: an empty list from SPICE gets a connection-dependent
             // message, while a list emptied only by the keyboard/mouse filter gets its own message
@@ -234,13 +234,26 @@ namespace Garrovio
         private void RenderEmpty(string message)
         {
             _deviceListPanel.SuspendLayout();
-            _deviceListPanel.Controls.Clear();
+            ClearRows();
             var row = CreateMessageRow(message);
             // Message rows keep their fixed 320-wide Size until this assignment; the Resize
             // handler later sets all children, this one included, to ClientSize minus S(16).
             row.Width = _scrollHost.ClientSize.Width - 24;
             _deviceListPanel.Controls.Add(row);
             _deviceListPanel.ResumeLayout();
+        }
+
+        /// <summary>
+        /// Removes the rows and disposes them with the fonts they own; Dispose does not free a
+        /// control's font. A font inherited from this panel is kept.
+        /// </summary>
+        private void ClearRows()
+        {
+            var rows = _deviceListPanel.Controls.Cast<Control>().ToList();
+            var fonts = rows.SelectMany(r => r.Controls.Cast<Control>().Append(r)).Select(c => c.Font).Where(f => f != Font).ToList();
+            _deviceListPanel.Controls.Clear();
+            rows.ForEach(r => r.Dispose());
+            fonts.ForEach(f => f.Dispose());
         }
 
         private Control CreateMessageRow(string message)
@@ -295,8 +308,11 @@ namespace Garrovio
             {
                 using var searcher = new System.Management.ManagementObjectSearcher(
                     "SELECT DeviceID, PNPClass FROM Win32_PnPEntity WHERE PNPClass = 'Keyboard' OR PNPClass = 'Mouse'");
-                foreach (System.Management.ManagementObject obj in searcher.Get())
+                using var hidDevices = searcher.Get();
+                foreach (System.Management.ManagementObject obj in hidDevices)
                 {
+                    // Each object holds COM resources as the collection does; both are released here.
+                    using var hidDevice = obj;
                     if (obj["DeviceID"] is string deviceId && !string.IsNullOrEmpty(deviceId))
                     {
                         // Only DeviceIDs carrying a VID_xxxx&PID_xxxx pair contribute; HID devices

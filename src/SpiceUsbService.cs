@@ -100,7 +100,9 @@ namespace Garrovio
             // Status is polled at most every 500 ms, independent of the 10 ms loop wait.
             TimeSpan statusInterval = TimeSpan.FromMilliseconds(500);
 
-            while (!_workerCancelled)
+            // After Dispose the loop goes on until the queue is empty, so no queued task is left
+            // without a result.
+            while (!_workerCancelled || !_commandQueue.IsEmpty)
             {
                 // 1. 处理命令队列
                 Action action;
@@ -279,9 +281,17 @@ namespace Garrovio
                 // 如果当前没有 client，创建一个新的
                 if (_client != null)
                 {
-                    // Once a client exists, its IsConnected is returned without reconnecting. A
-                    // failed init leaves _client null, so the next call tries again from scratch.
-                    return _client.IsConnected;
+                    if (_client.IsConnected)
+                    {
+                        return true;
+                    }
+
+                    // The session has dropped: the stale client is released and a new one is
+                    // created below. A failed init leaves _client null, so the next call tries
+                    // again from scratch.
+                    _client.StatusUpdated -= ClientOnStatusUpdated;
+                    _client.Dispose();
+                    _client = null;
                 }
 
                 try
@@ -716,17 +726,22 @@ namespace Garrovio
             {
                 using (var searcher = new ManagementObjectSearcher(
                     "SELECT DeviceID FROM Win32_PnPEntity WHERE PNPClass = 'Keyboard' OR PNPClass = 'Mouse'"))
+                using (ManagementObjectCollection results = searcher.Get())
                 {
-                    foreach (ManagementObject obj in searcher.Get())
+                    foreach (ManagementObject obj in results)
                     {
-                        string deviceId = obj["DeviceID"] as string;
-                        if (!string.IsNullOrEmpty(deviceId))
+                        // The object and the collection hold COM resources, released here.
+                        using (obj)
                         {
-                            // DeviceID 格式示例：HID\VID_046D&PID_C077&MI_01\8&...
-                            var m = Regex.Match(deviceId, @"VID_([0-9A-Fa-f]{4})&PID_([0-9A-Fa-f]{4})");
-                            if (m.Success)
+                            string deviceId = obj["DeviceID"] as string;
+                            if (!string.IsNullOrEmpty(deviceId))
                             {
-                                set.Add(m.Groups[1].Value + ":" + m.Groups[2].Value);
+                                // DeviceID 格式示例：HID\VID_046D&PID_C077&MI_01\8&...
+                                var m = Regex.Match(deviceId, @"VID_([0-9A-Fa-f]{4})&PID_([0-9A-Fa-f]{4})");
+                                if (m.Success)
+                                {
+                                    set.Add(m.Groups[1].Value + ":" + m.Groups[2].Value);
+                                }
                             }
                         }
                     }

@@ -9,6 +9,7 @@
  *   line: "ID VID:PID DESCRIPTION", ids in hexadecimal. The file is read again whenever it
  *   changes, so editing it plugs or unplugs devices.
  * - SPICE_USBREDIR_CHANNELS sets how many devices may be redirected at once (default 4).
+ * - While SPICE_USBREDIR_DROP is set, a session drops at the next spice_usbredir_iterate.
  *
  * Only the functions that the client calls are exported, with the struct layouts of
  * NativeMethods.cs.
@@ -201,6 +202,11 @@ int spice_usbredir_iterate(SpiceUsbredir *u, int may_block)
 {
     (void)may_block;
     reload_devices(u);
+    /* While SPICE_USBREDIR_DROP is set, the server drops the session, as one that went away. */
+    if (u->url != NULL && g_getenv("SPICE_USBREDIR_DROP") != NULL) {
+        spice_usbredir_disconnect(u);
+        u->changed = TRUE;
+    }
     /* The first iterate after a connect completes the handshake. */
     int dispatched = u->changed || (u->url != NULL && !u->session_up);
     u->session_up = u->url != NULL;

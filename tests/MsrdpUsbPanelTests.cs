@@ -37,6 +37,7 @@ namespace Garrovio.Tests
             Assert.Equal(("1-2", false), (toggle!.DeviceId, toggle.Connect));
 
             panel.Render(Status(true, 1), string.Empty, true, null);
+            Assert.True(rows[2].Button!.IsDisposed);
             Rows(panel)[1].Button!.PerformClick();
             Assert.Equal(("1-4", true), (toggle.DeviceId, toggle.Connect));
 

@@ -59,7 +59,7 @@ namespace Garrovio.Tests
         }
 
         [Fact]
-        public void ConnectAndDisconnectDevicesWithinTheChannels()
+        public void ConnectAndDisconnectDevicesWithinTheChannelsAndAfterASessionDrops()
         {
             UseDevices(1, "1-2 0781:5567 SanDisk Cruzer", "2-1 04f9:0042 Brother Printer");
             Configure("spice://localhost:5900", "");
@@ -79,6 +79,12 @@ namespace Garrovio.Tests
             Assert.Empty(ConnectedIds(service));
             Assert.Equal(1, service.CurrentStatus.UsbAvailableChannels);
             Assert.False(service.DisconnectDeviceAsync("2-1").Result);
+
+            // A dropped session is replaced on the next request.
+            Environment.SetEnvironmentVariable("SPICE_USBREDIR_DROP", "1");
+            WaitUntil(() => !service.IsConnected);
+            Environment.SetEnvironmentVariable("SPICE_USBREDIR_DROP", null);
+            Assert.True(service.ConnectDeviceAsync("1-2").Result);
         }
 
         [Fact]
