@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
+using Garrovio.Spice.Models;
 
 namespace Garrovio
 {
@@ -168,7 +169,7 @@ namespace Garrovio
             ResumeLayout(true);
         }
 
-        public void Render(Garrovio.Spice.Models.SpiceUsbredirStatus status, string errorMessage, bool isConfigured, System.Collections.Generic.ICollection<string> busyDeviceIds)
+        public void Render(SpiceUsbredirStatus status, string errorMessage, bool isConfigured, ICollection<string> busyDeviceIds)
         {
             // Lets callers pass null; an empty array makes every device non-busy.
             busyDeviceIds ??= new string[0];
@@ -275,7 +276,7 @@ namespace Garrovio
 
         /// <summary>Check if a device is a keyboard or mouse. Checks description keywords first,
         /// then falls back to cached WMI VID:PID lookup (refreshed every 30 seconds).</summary>
-        private static bool IsKeyboardOrMouse(Garrovio.Spice.Models.UsbDeviceInfo device)
+        private static bool IsKeyboardOrMouse(UsbDeviceInfo device)
         {
             // Fast path: check device description for known keywords
             if (!string.IsNullOrWhiteSpace(device.Description))
@@ -338,7 +339,7 @@ namespace Garrovio
             return _hidVidPidCache;
         }
 
-        private Control CreateDeviceRow(Garrovio.Spice.Models.UsbDeviceInfo device, bool isBusy, bool spiceConnected, int availableChannels)
+        private Control CreateDeviceRow(UsbDeviceInfo device, bool isBusy, bool spiceConnected, int availableChannels)
         {
             var panel = new Panel
             {
