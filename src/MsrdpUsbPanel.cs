@@ -212,11 +212,10 @@ namespace Garrovio
             }
             else
             {
-                var visibleDevices = orderedDevices;
-                if (visibleDevices.Count == 0)
+                if (orderedDevices.Count == 0)
                     _deviceListPanel.Controls.Add(CreateMessageRow("没有可重定向的 USB 设备（已过滤键鼠）"));
                 else
-                    foreach (var device in visibleDevices)
+                    foreach (var device in orderedDevices)
                     {
                         // Membership uses the collection's own comparer, so a HashSet passed in
                         // keeps lookups constant time per row.
