@@ -347,8 +347,8 @@ namespace Garrovio
                         Thread.Sleep(10);
                         try
                         {
-                            var wait = client.GetStatus();
-                            if (wait != null && wait.SpiceConnected)
+                            var status = client.GetStatus();
+                            if (status != null && status.SpiceConnected)
                             {
                                 Config.logging("[SPICE] 握手完成，SpiceConnected=true");
                                 break;
